@@ -151,7 +151,7 @@ public class Plugin : BaseUnityPlugin
         ZoneVisualScale.SettingChanged += (_, _) => ApplyLiveTrayTransform();
 
         new Harmony("com.velvatec.truckstorage").PatchAll();
-        Log.LogInfo("TruckStorage 1.2.0 loaded.");
+        Log.LogInfo("TruckStorage 1.2.1 loaded.");
     }
 
     private static void ApplyLiveTrayTransform()
