@@ -87,6 +87,7 @@ internal static class Host
         Plugin.EnableDevTestHotkeys.Value = false;
         Plugin.ZoneLocalOffset.Value = new Vector3(-0.4367f, -1.5512f, -1.5808f);
         Plugin.ZoneLocalRotationY.Value = 0f;
+        Plugin.ZoneVisualScale.Value = Vector3.one;
         PhotonNetwork.InRoom = false;
         PhotonNetwork.IsMasterClient = false;
 
@@ -137,6 +138,13 @@ internal static class Host
         var json = JsonDocument.Parse(File.ReadAllText(Path.Combine(Root, "saves", slot, "truck_storage.json")));
         return json.RootElement.GetProperty("Items").EnumerateArray()
             .Select(i => (i.GetProperty("PrefabName").GetString()!, i.GetProperty("DollarValue").GetSingle())).ToArray();
+    }
+
+    internal static void Near(Vector3 expected, Vector3 actual)
+    {
+        Assert.Equal(expected.x, actual.x, 3);
+        Assert.Equal(expected.y, actual.y, 3);
+        Assert.Equal(expected.z, actual.z, 3);
     }
 
     internal static void Frames(int count, float deltaTime = 0.25f)
