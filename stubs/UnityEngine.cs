@@ -59,13 +59,12 @@ namespace UnityEngine
             obj.destroyed = true;
         }
 
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>(false).ToArray();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Live<T>().ToArray();
 
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => Live<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
+        // Nothing here deactivates an object, so inactive ones are never left out.
+        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => Live<T>().FirstOrDefault();
 
-        private static IEnumerable<T> Live<T>(bool includeInactive)
-            => GameObject.Scene.ToArray().Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.components.OfType<T>());
+        private static IEnumerable<T> Live<T>() => GameObject.Scene.ToArray().SelectMany(g => g.components.OfType<T>());
     }
 
     public sealed class GameObject : Object
@@ -73,7 +72,6 @@ namespace UnityEngine
         // Objects of the running scene; a prefab handed to Resources.Register leaves it.
         internal static readonly List<GameObject> Scene = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
-        private bool activeSelf = true;
 
         public GameObject(string name)
         {
@@ -84,8 +82,7 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeInHierarchy => !destroyed && activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => activeSelf = value;
+        public bool activeInHierarchy => !destroyed;
         public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
         public T AddComponent<T>() where T : Component
@@ -99,7 +96,7 @@ namespace UnityEngine
 
         internal GameObject Clone(Transform parent)
         {
-            var copy = new GameObject(name) { activeSelf = activeSelf };
+            var copy = new GameObject(name);
             copy.transform.localPosition = transform.localPosition;
             copy.transform.localRotation = transform.localRotation;
             copy.transform.localScale = transform.localScale;
@@ -227,8 +224,7 @@ namespace UnityEngine
 
         public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n);
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-            => Descendants().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
+        public T[] GetComponentsInChildren<T>(bool includeInactive) => Descendants().SelectMany(t => t.gameObject.components.OfType<T>()).ToArray();
 
         internal IEnumerable<Transform> Descendants() => new[] { this }.Concat(children.ToArray().SelectMany(c => c.Descendants()));
     }
