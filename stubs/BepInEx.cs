@@ -89,8 +89,8 @@ namespace BepInEx.Configuration
         // A value already in the file is read instead of the default; the file is then saved.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
-            if (valuesInFile.TryGetValue(section + "." + key, out var text)) entry.Value = (T)ConfigEntryBase.Read(text, typeof(T));
+            var value = valuesInFile.TryGetValue(section + "." + key, out var text) ? (T)ConfigEntryBase.Read(text, typeof(T)) : defaultValue;
+            var entry = new ConfigEntry<T>(this, section, key, value, configDescription);
             entries.Add(entry);
             Save();
             return entry;
@@ -158,10 +158,10 @@ namespace BepInEx.Configuration
     {
         private T value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T value, ConfigDescription description)
             : base(file, section, key, description)
         {
-            value = Clamp(defaultValue);
+            this.value = Clamp(value);
         }
 
         public override object BoxedValue => value;
