@@ -384,11 +384,13 @@ public class Plugin : BaseUnityPlugin
 
     internal static bool IsInsideStorageZone(Vector3 localPos)
     {
-        // Truck-local box. X and Z are centred on the configured offset, but Y runs from 0.3 below
+        // A box in the tray's frame: the truck-local point is turned back about the offset by the
+        // tray's Y rotation. X and Z are centred on the configured offset, but Y runs from 0.3 below
         // the offset up to a full ZoneSize.y above it, because the offset marks the tray floor,
-        // not its middle. With the default size (1.75, 1.4, 1.05) that is ±0.875 in X, ±0.525 in
-        // Z, and -0.3 to +1.4 in Y.
+        // not its middle. With the default size (1.75, 1.4, 1.05) that is ±0.875 along the tray's
+        // X, ±0.525 along its Z, and -0.3 to +1.4 in Y.
         var center = ZoneLocalOffset.Value;
+        localPos = center + Quaternion.Inverse(Quaternion.Euler(0f, ZoneLocalRotationY.Value, 0f)) * (localPos - center);
         var half = ZoneSize.Value * 0.5f;
         return Mathf.Abs(localPos.x - center.x) <= half.x
             && localPos.y >= center.y - 0.3f

@@ -140,6 +140,16 @@ public class RunTests
         LeaveLevel();
 
         Assert.Equal(new[] { 1f, 2f }, SavedValues());
+
+        // Turned a quarter, the tray's long side runs along the truck's Z, and so does the zone.
+        Host.NewLevel("zone");
+        Plugin.RequireStorageZone.Value = true;
+        Plugin.ZoneLocalRotationY.Value = 90f;
+        Host.Place(Host.GemPath, new Vector3(c.x + 0.5f, c.y, c.z + 0.8f), 8f);
+        Host.Place(Host.GemPath, new Vector3(c.x + 0.8f, c.y, c.z), 9f);
+        LeaveLevel();
+
+        Assert.Equal(new[] { 8f }, SavedValues());
     }
 
     [Fact]
