@@ -102,9 +102,8 @@ namespace TruckStorage
                     using (Stream s = asm.GetManifestResourceStream(res))
                     {
                         if (s == null) return null;
-                        StreamReader r = new StreamReader(s);
-                        try { return r.ReadToEnd(); }
-                        finally { if (r != null) ((IDisposable)r).Dispose(); }
+                        using (StreamReader r = new StreamReader(s))
+                            return r.ReadToEnd();
                     }
                 }
             }
