@@ -370,7 +370,7 @@ namespace TruckStorage
                     float z = float.Parse(p[3], CultureInfo.InvariantCulture);
                     // Flipping X mirrors the model, which is why the faces below reverse their
                     // winding.
-                    verts.Add(new Vector3(-(x), y, z)); // invert X
+                    verts.Add(new Vector3(-x, y, z)); // invert X
                 }
                 else if (p[0] == "vt" && p.Length >= 3)
                 {
@@ -383,7 +383,7 @@ namespace TruckStorage
                     float nx = float.Parse(p[1], CultureInfo.InvariantCulture);
                     float ny = float.Parse(p[2], CultureInfo.InvariantCulture);
                     float nz = float.Parse(p[3], CultureInfo.InvariantCulture);
-                    norms.Add(new Vector3(-(nx), ny, nz)); // invert X normal
+                    norms.Add(new Vector3(-nx, ny, nz)); // invert X normal
                 }
                 else if (p[0] == "usemtl")
                 {
