@@ -310,9 +310,9 @@ namespace TruckStorage
                         if (cur != null && float.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out rough))
                         {
                             // For example, Pr 0.2 gives (1 − 0.2) × 0.65 = 0.52.
-                            float s2 = Mathf.Clamp01((1f - rough) * 0.65f);
-                            if (cur.HasProperty("_Smoothness")) cur.SetFloat("_Smoothness", s2);
-                            if (cur.HasProperty("_Glossiness")) cur.SetFloat("_Glossiness", s2);
+                            float smoothness = Mathf.Clamp01((1f - rough) * 0.65f);
+                            if (cur.HasProperty("_Smoothness")) cur.SetFloat("_Smoothness", smoothness);
+                            if (cur.HasProperty("_Glossiness")) cur.SetFloat("_Glossiness", smoothness);
                         }
                         break;
                 }
